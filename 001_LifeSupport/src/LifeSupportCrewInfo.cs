@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using RealTimeModules;
+
+namespace LifeSupport {
+	public class LifeSupportCrewInfo : CrewMemberDataItemBase
+	{
+		/// <summary>
+		/// Holds the universal time each supply was last consumed, keyed by resource name.
+		/// </summary>
+		private readonly IDictionary<string, double> _lastConsuptionUTs = new Dictionary<string, double>();
+
+		public double GetConsumptionUT(string name)
+		{
+			if (_lastConsuptionUTs.ContainsKey(name))
+			{
+				return _lastConsuptionUTs[name];
+			}
+			// A supply that was never recorded reads as time 0.
+			return 0;
+		}
+		public void SetConsumptionUT(string name, double ut)
+		{
+			if (_lastConsuptionUTs.ContainsKey(name))
+			{
+				_lastConsuptionUTs[name] = ut;
+			}
+			else
+			{
+				_lastConsuptionUTs.Add(name, ut);
+			}
+		}
+
+		protected override IEnumerable<KeyValuePair<string, string>> OnSave()
+		{
+			// Values are written with the current culture's ToString, and OnLoad parses them with
+			// double.Parse. Saves therefore round-trip only under the same culture.
+			return _lastConsuptionUTs.Select(x => new KeyValuePair<string, string>(x.Key, x.Value.ToString()));
+		}
+
+		protected override void OnLoad(IDictionary<string, string> sourceData)
+		{
+			// A load replaces the whole map. A duplicate key in sourceData would throw in Add.
+			_lastConsuptionUTs.Clear();
+
+			foreach (var item in sourceData)
+			{
+				_lastConsuptionUTs.Add(item.Key, double.Parse(item.Value));
+			}
+		}
+	}
+}

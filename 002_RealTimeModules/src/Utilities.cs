@@ -1,0 +1,63 @@
+using System;
+using UnityEngine;
+
+namespace RealTimeModules
+{
+    public static class Utilities
+    {
+        /// <summary>
+        /// A missing or empty value yields the default; a malformed one throws. Parsing uses the
+        /// current culture, so "1.5" can fail where the decimal separator is a comma.
+        /// </summary>
+        public static double GetSetting(this ConfigNode configNode, string name, double defaultValue)
+        {
+            var value = configNode.GetValue(name);
+            if (string.IsNullOrEmpty(value))
+                return defaultValue;
+            return double.Parse(value);
+        }
+
+        public static int GetSetting(this ConfigNode configNode, string name, int defaultValue)
+        {
+            var value = configNode.GetValue(name);
+            if (string.IsNullOrEmpty(value))
+                return defaultValue;
+            return int.Parse(value);
+        }
+
+        public static bool GetSetting(this ConfigNode configNode, string name, bool defaultValue)
+        {
+            var value = configNode.GetValue(name);
+            if (string.IsNullOrEmpty(value))
+                return defaultValue;
+            return bool.Parse(value);
+        }
+
+        /// <summary>
+        /// Adds the value when it is absent, otherwise overwrites it, so repeated saves never
+        /// duplicate a key.
+        /// </summary>
+        public static void AddOrSetNodeValue(this ConfigNode node, string name, string value)
+        {
+            if (!node.HasValue(name))
+                node.AddValue(name, value);
+            else
+                node.SetValue(name, value);
+        }
+
+        /// <summary>
+        /// An assembly that fails to load its types contributes none instead of aborting the scan.
+        /// </summary>
+        public static Type[] GetAssemblyTypes(this System.Reflection.Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (Exception)
+            {
+                return new Type[0];
+            }
+        }
+    }
+}
