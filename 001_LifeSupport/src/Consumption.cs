@@ -1,6 +1,7 @@
 using System;
 using RealTimeModules;
 using UnityEngine;
+using UnityGUIFramework;
 
 namespace LifeSupport
 {

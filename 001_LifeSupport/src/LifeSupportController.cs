@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using LifeSupport.UI;
 using RealTimeModules;
+using UnityEngine;
 using UnityGUIFramework;
 
 namespace LifeSupport
@@ -31,6 +33,7 @@ namespace LifeSupport
                 EVAOxygenAmount = configNode.GetSetting("EVAOxygenAmount", 137.5);
                 ThreadingDebug = configNode.GetSetting("ThreadingDebug", 0);
                 EVAPropellantAmount = configNode.GetSetting("EVAPropellantAmount", 20.0);
+                Consumptions = configNode.GetNodes("Consumption").Select(x => new Consumption(x)).ToList();
             }
             else
             {
@@ -50,7 +53,21 @@ namespace LifeSupport
                 WaterConsumptionPerMeal = 0.2;
                 WaterConsumptionIntervalHours = 1.5;
                 NoWaterTimeoutDays = 3;
+                Consumptions = new List<Consumption>();
             }
+        }
+
+        /// <summary>
+        /// The consumables of the Consumption nodes of the config node, besides oxygen.
+        /// </summary>
+        internal static List<Consumption> Consumptions { get; private set; }
+
+        /// <summary>
+        /// The resource's icon under the plug-in's GameData folder, or null when there is none.
+        /// </summary>
+        internal static Texture2D LoadResourceIcon(string resourceName)
+        {
+            return GameDatabase.Instance.GetTexture("LifeSupport/Icons/" + resourceName, false);
         }
 
         /// <summary>

@@ -107,5 +107,8 @@ namespace LifeSupport
 
         private readonly IList<ModuleGenerator.GeneratorResource> _inputs = new List<ModuleGenerator.GeneratorResource>();
         private readonly IList<ModuleGenerator.GeneratorResource> _outputs = new List<ModuleGenerator.GeneratorResource>();
+
+        public IList<ModuleGenerator.GeneratorResource> Inputs { get { return _inputs; } }
+        public IList<ModuleGenerator.GeneratorResource> Outputs { get { return _outputs; } }
     }
 }

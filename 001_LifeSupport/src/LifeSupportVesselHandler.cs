@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using RealTimeModules;
 using UnityEngine;
 using UnityGUIFramework;
@@ -96,11 +97,33 @@ namespace LifeSupport
         }
 
         /// <summary>
+        /// How long the amount lasts the crew: oxygen at Consumption per kerbal per second, a
+        /// consumable at its Amount per Interval per kerbal; NaN without crew.
+        /// </summary>
+        internal static string FormatRemainingTime(double amount, int crewCount, string resourceName)
+        {
+            var time = double.NaN;
+            if (crewCount > 0)
+            {
+                if (resourceName == ResourceName_Oxygen)
+                {
+                    time = amount / (LifeSupportController.Consumption * crewCount);
+                }
+                else
+                {
+                    var consumption = LifeSupportController.Consumptions.First(x => x.Resource == resourceName);
+                    time = amount / (consumption.Amount * crewCount) * consumption.Interval;
+                }
+            }
+            return FormatTime(time);
+        }
+
+        /// <summary>
         /// Special values are checked in this order: negative means a rising trend, zero and
         /// infinity both mean unlimited, and NaN means no crew. Otherwise seconds are formatted as
         /// days, hours, minutes and seconds, e.g. 90061 gives "1d 1h 1m 1s".
         /// </summary>
-        internal static string FormatTime(double time, bool isInAtmosphere)
+        internal static string FormatTime(double time, bool isInAtmosphere = false)
         {
             if (time < 0)
             {

@@ -145,7 +145,7 @@ namespace LifeSupport
         }
 
         /// <summary>
-        /// Defaults are 25% and 5% of maximum alive time; a vessel without a LifeSupportModule
+        /// Defaults are 25% and 5% of maximum alive time; a vessel without a LifeSupportEVAModule
         /// keeps them.
         /// </summary>
         internal static void GetVesselWarningLevels(this Vessel vessel, out double warningLevel, out double finalWarningLevel)
@@ -153,12 +153,12 @@ namespace LifeSupport
             warningLevel = 25;
             finalWarningLevel = 5;
 
-            // Fetch config directly because LifeSupportModule doesn't update correctly in Tracking station
+            // Fetch config directly because LifeSupportEVAModule doesn't update correctly in Tracking station
 
             if (vessel.packed && !vessel.loaded)
             {
                 var module = vessel.protoVessel.protoPartSnapshots.SelectMany(x => x.modules)
-                                .FirstOrDefault(x => x.moduleName == "LifeSupportModule");
+                                .FirstOrDefault(x => x.moduleName == "LifeSupportEVAModule");
 
                 if (module != null)
                 {
@@ -168,7 +168,7 @@ namespace LifeSupport
             }
             else
             {
-                var module = vessel.FindPartModulesImplementing<LifeSupportModule>().FirstOrDefault();
+                var module = vessel.FindPartModulesImplementing<LifeSupportEVAModule>().FirstOrDefault();
 
                 if (module != null)
                 {
@@ -181,7 +181,7 @@ namespace LifeSupport
         #region NonStock
 
         /// <summary>
-        /// Both flags default to true when no LifeSupportModule exists, but to false when a saved
+        /// Both flags default to true when no LifeSupportEVAModule exists, but to false when a saved
         /// module lacks the setting.
         /// </summary>
         internal static void GetVesselWarningDisplayedStatus(this Vessel vessel, out bool warningDisplayed, out bool finalWarningDisplayed)
@@ -192,7 +192,7 @@ namespace LifeSupport
             if (vessel.packed && !vessel.loaded)
             {
                 var module = vessel.protoVessel.protoPartSnapshots.SelectMany(x => x.modules)
-                                   .FirstOrDefault(x => x.moduleName == "LifeSupportModule");
+                                   .FirstOrDefault(x => x.moduleName == "LifeSupportEVAModule");
 
                 if (module != null)
                 {
@@ -202,7 +202,7 @@ namespace LifeSupport
             }
             else
             {
-                var module = vessel.FindPartModulesImplementing<LifeSupportModule>().FirstOrDefault();
+                var module = vessel.FindPartModulesImplementing<LifeSupportEVAModule>().FirstOrDefault();
 
                 if (module != null)
                 {
@@ -213,7 +213,7 @@ namespace LifeSupport
         }
 
         /// <summary>
-        /// Writes the flags to every LifeSupportModule on the vessel, in the saved snapshot when
+        /// Writes the flags to every LifeSupportEVAModule on the vessel, in the saved snapshot when
         /// unloaded, so the state stays consistent across parts.
         /// </summary>
         internal static void UpdateVesselWarningDisplayedStatus(this Vessel vessel, bool warningDisplayed, bool finalWarningDisplayed)
@@ -221,7 +221,7 @@ namespace LifeSupport
             if (vessel.packed && !vessel.loaded)
             {
                 var modules = vessel.protoVessel.protoPartSnapshots.SelectMany(x => x.modules)
-                                    .Where(x => x.moduleName == "LifeSupportModule").ToList();
+                                    .Where(x => x.moduleName == "LifeSupportEVAModule").ToList();
 
                 DebugHelper.Debug("Updating vessel '{0}': {1} modules found", vessel.vesselName, modules.Count);
 
@@ -236,7 +236,7 @@ namespace LifeSupport
             }
             else
             {
-                List<LifeSupportModule> modules = vessel.FindPartModulesImplementing<LifeSupportModule>();
+                List<LifeSupportEVAModule> modules = vessel.FindPartModulesImplementing<LifeSupportEVAModule>();
 
                 foreach (var module in modules)
                 {

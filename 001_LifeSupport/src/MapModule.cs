@@ -57,7 +57,7 @@ namespace LifeSupport
         /// Builds a RESOURCE node in the form PartResource.Load reads; both values use the current
         /// culture when converted to text.
         /// </summary>
-        private static ConfigNode CreateResourceConfigNode(string resourceName, double amount, double capacity)
+        internal static ConfigNode CreateResourceConfigNode(string resourceName, double amount, double capacity)
         {
             ConfigNode resourceNode = new ConfigNode("RESOURCE");
             resourceNode.AddValue("name", resourceName);

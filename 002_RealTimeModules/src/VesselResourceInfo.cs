@@ -1,5 +1,4 @@
 using UnityEngine;
-using KSP.UI.Screens;
 
 namespace RealTimeModules
 {

@@ -66,7 +66,7 @@ namespace LifeSupport.UI
             }
         }
 
-        public void ShowForVessel(Vessel vessel, string message, bool isFinal)
+        public void ShowForVessel(Vessel vessel, string message, bool isFinal = false)
         {
             Title = _baseTitle;
 
