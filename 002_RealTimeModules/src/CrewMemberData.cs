@@ -67,12 +67,11 @@ namespace RealTimeModules
         public void Save(ConfigNode node)
         {
             node.AddOrSetNodeValue("crewMemberName", Name);
-            // Values is rebuilt only from requested items, so on save, raw keys belonging to items
-            // never requested are dropped.
-            Values.Clear();
+            // Requested items' values are set over the loaded ones, so raw keys belonging to items
+            // never requested are kept.
             foreach (var value in _dataItems.SelectMany(dataItem=>dataItem.Save()))
             {
-                Values.Add(value);
+                Values[value.Key] = value.Value;
             }
             foreach (var keyValuePair in Values)
             {

@@ -97,7 +97,7 @@ namespace RealTimeModules
         internal IEnumerable<KeyValuePair<string, string>> Save()
         {
             // Union removes only pairs equal in both key and value, so an OnSave key clashing with
-            // a registered property gives two entries and Values.Add throws.
+            // a registered property gives two entries, and the later one is saved.
             return
                 _props.Select(itemInfo => new KeyValuePair<string, string>(FormatFullName(itemInfo.Key), itemInfo.Value.Get())).Union(
                     OnSave().Select(x => new KeyValuePair<string, string>(FormatFullName(x.Key), x.Value)));

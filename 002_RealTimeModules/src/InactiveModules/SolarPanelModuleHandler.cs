@@ -19,10 +19,10 @@ namespace RealTimeModules.InactiveModules
             if (isInShadow)
                 return;
 
-            // Only panels saved in the RETRACTED state charge.
+            // Only panels saved in the EXTENDED state charge.
             string stateStr = moduleInstanceConfig.GetValue("stateString");
-            string stateRetractedStr = ModuleDeployableSolarPanel.panelStates.RETRACTED.ToString();
-            if (stateStr != stateRetractedStr)
+            string stateExtendedStr = ModuleDeployableSolarPanel.panelStates.EXTENDED.ToString();
+            if (stateStr != stateExtendedStr)
                 return;
 
             // The curve is keyed by sun distance, cast to float. A negative draw adds charge, e.g.
