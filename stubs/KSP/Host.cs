@@ -60,6 +60,8 @@ namespace StandIn
             Planetarium.UniversalTime = double.Parse(game.GetValue("UT") ?? "0", CultureInfo.InvariantCulture);
             FlightDriver.SetPause(false);
             TimeWarp.CurrentRate = 1f;
+            lock (RenderingManager.PostDrawQueue) RenderingManager.PostDrawQueue.Clear();
+            lock (MonoBehaviour.Coroutines) MonoBehaviour.Coroutines.Clear();
             var difficulty = game.GetNode("PARAMETERS") != null ? game.GetNode("PARAMETERS").GetNode("DIFFICULTY") : null;
             if (difficulty != null) current.Parameters.Difficulty.MissingCrewsRespawn = bool.Parse(difficulty.GetValue("MissingCrewsRespawn") ?? "False");
             foreach (var kerbal in game.GetNodes("ROSTER").SelectMany(x => x.GetNodes("KERBAL")))
