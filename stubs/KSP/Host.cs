@@ -372,12 +372,18 @@ namespace StandIn
             return true;
         }
 
-        /// <summary>In the editor, adds the part to the craft (the first becomes its root) and fires its attach.</summary>
+        /// <summary>
+        /// In the editor, a new part whose modules load their config is added to the craft (the
+        /// first becomes its root), then its attach fires.
+        /// </summary>
         public static Part Attach(string partName)
         {
             var info = PartLoader.getPartInfoByName(partName);
             if (info == null) return null;
             var part = PartLoader.Instantiate(info);
+            var moduleNodes = info.partConfig.GetNodes("MODULE");
+            var modules = part.Modules;
+            for (var i = 0; i < moduleNodes.Length && i < modules.Count; i++) modules[i].Load(moduleNodes[i]);
             if (EditorLogic.startPod == null) EditorLogic.startPod = part;
             else
             {
