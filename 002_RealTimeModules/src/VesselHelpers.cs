@@ -233,7 +233,7 @@ namespace RealTimeModules
         /// the given order. The result is true only when one group completes the remaining amount;
         /// amounts already moved from earlier groups stay moved even if this returns false.
         /// </summary>
-        private static bool DrawResource(IEnumerable<IList<ResourceAccessor>> resources, double amountToDraw)
+        private static bool DrawResource(IEnumerable<IList<RealTimeModules.ResourceAccessor>> resources, double amountToDraw)
         {
             var amountToDrawLeft = amountToDraw;
             bool isPositive = amountToDrawLeft > 0;
@@ -306,14 +306,14 @@ namespace RealTimeModules
             return succeed;
         }
 
-        private static int GetGroupPriority(IEnumerable<ResourceAccessor> resourceGroup)
+        private static int GetGroupPriority(IEnumerable<RealTimeModules.ResourceAccessor> resourceGroup)
         {
             return resourceGroup.Min(x => x.Priority);
         }
 
         private static bool DrawResourceFromPackedVessel(this Vessel vessel, PartResourceDefinition resource, double amountToDraw)
         {
-            var resources = new List<IList<ResourceAccessor>>();
+            var resources = new List<IList<RealTimeModules.ResourceAccessor>>();
 
             var partSymmetryGroups = GroupPartsBySymmetry(vessel.protoVessel.protoPartSnapshots, x => x.symLinkIdxs);
         
@@ -321,7 +321,7 @@ namespace RealTimeModules
             {
                 var matches = group.SelectMany(x => x.resources, (part, res) => new { part, res }).Where(x => x.res.resourceName == resource.name).ToList();
                     
-                var list = matches.Select(x => new ResourceAccessor(x.res, x.part)).ToList();
+                var list = matches.Select(x => new RealTimeModules.ResourceAccessor(x.res, x.part)).ToList();
                 if (list.Any())
                 {
                     resources.Add(list);
@@ -367,14 +367,14 @@ namespace RealTimeModules
 
         private static bool DrawResourceFromUnpackedVessel(this Vessel vessel, PartResourceDefinition resource, double amountToDraw)
         {
-            var resources = new List<IList<ResourceAccessor>>();
+            var resources = new List<IList<RealTimeModules.ResourceAccessor>>();
 
             var partSymmetryGroups = GroupPartsBySymmetry(vessel.parts, x => GetPartSymmetryIndices(vessel, x));
 
             foreach (var group in partSymmetryGroups)
             {
                 var part = group;
-                var allResources = part.SelectMany(x => GetPartResources(resource.id, x)).Select(x => new ResourceAccessor(x)).ToList();
+                var allResources = part.SelectMany(x => GetPartResources(resource.id, x)).Select(x => new RealTimeModules.ResourceAccessor(x)).ToList();
 
                 if (allResources.Any())
                 {
