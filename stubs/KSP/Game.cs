@@ -87,9 +87,7 @@ public class ProtoScenarioModule
     /// <summary>Creates the module on the runner's object and hands it its node at once.</summary>
     public ScenarioModule Load(ScenarioRunner host)
     {
-        var type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
-            .First(t => t.Name == moduleName && typeof(ScenarioModule).IsAssignableFrom(t));
-        moduleRef = (ScenarioModule)host.gameObject.AddComponent(type);
+        moduleRef = (ScenarioModule)host.gameObject.AddComponent(PartLoader.FindType(moduleName, typeof(ScenarioModule)));
         moduleRef.OnLoad(Node);
         return moduleRef;
     }

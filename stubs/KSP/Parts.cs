@@ -230,10 +230,11 @@ public static class PartLoader
         return Parts.TryGetValue(name, out part) ? part : null;
     }
 
-    internal static Type FindModuleType(string name)
+    /// <summary>The loaded type of that name deriving from baseType, or null.</summary>
+    internal static Type FindType(string name, Type baseType)
     {
         return AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException) { return new Type[0]; } })
-            .FirstOrDefault(t => t.Name == name && typeof(PartModule).IsAssignableFrom(t));
+            .FirstOrDefault(t => t.Name == name && baseType.IsAssignableFrom(t));
     }
 
     /// <summary>Compiles every PART config into a prefab: modules get OnLoad with their MODULE node.</summary>
@@ -247,7 +248,7 @@ public static class PartLoader
             prefab.CrewCapacity = int.Parse(config.config.GetValue("CrewCapacity") ?? "0");
             foreach (var moduleNode in config.config.GetNodes("MODULE"))
             {
-                var type = FindModuleType(moduleNode.GetValue("name")) ?? typeof(PartModule);
+                var type = FindType(moduleNode.GetValue("name"), typeof(PartModule)) ?? typeof(PartModule);
                 var module = (PartModule)prefab.gameObject.AddComponent(type);
                 module.moduleName = moduleNode.GetValue("name");
                 module.Load(moduleNode);
