@@ -228,6 +228,8 @@ namespace LifeSupport.Tests
             Assert.Equal(0.85, LifeSupportController.Co2Production);
             Assert.Equal(Breath, LifeSupportController.Consumption);
             Assert.Equal(137.5, LifeSupportController.CandleO2Amount);
+            Assert.Equal(1, LifeSupportController.FoodConsumptionPerMeal);
+            Assert.Equal(3, LifeSupportController.NoWaterTimeoutDays);
             var consumptions = (IEnumerable<object>)typeof(LifeSupportController).GetProperty("Consumptions", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
             var food = consumptions.Single();
             System.Func<string, object> read = name => food.GetType().GetProperty(name).GetValue(food);
@@ -251,6 +253,13 @@ namespace LifeSupport.Tests
             Assert.Equal(new[] { "Jeb", "Val" }, records.Select(x => x.GetValue("crewMemberName")));
             Assert.Equal("34", records[0].GetValue("lastDrinkUT"));
             Assert.Equal("56", records[1].GetValue("lastDrinkUT"));
+        }
+
+        [Fact]
+        public void L16_GetModuleAddsTheScenarioBesideOnesNotLoadedInThisScene()
+        {
+            StartWithScenarios(GameScenes.SPACECENTER, "SCENARIO {\nname = CrewDataScenarioModule\nscene = FLIGHT\n}");
+            Assert.NotNull(LifeSupportScenarioModule.GetModule());
         }
     }
 }

@@ -177,6 +177,10 @@ namespace LifeSupport.Tests
             var resources = tank.Resources.list.ToDictionary(x => x.resourceName);
             Assert.Equal(new[] { 200.0, 200.0 }, new[] { resources["Oxygen"].amount, resources["Oxygen"].maxAmount });
             Assert.Equal(new[] { 20.0, 20.0 }, new[] { resources["Food"].amount, resources["Food"].maxAmount });
+
+            // Detached and attached again, it keeps one tank of each.
+            tank.OnEditorAttach();
+            Assert.Equal(2, tank.Resources.Count);
             NoExceptions();
         }
 
@@ -220,6 +224,9 @@ namespace LifeSupport.Tests
             Assert.Equal(new[] { Color.red, Color.red, Color.black, Color.black, Color.black, Color.black, Color.black }, segments.Select(s => s.material.GetColor("_RimColor")));
             digit.TurnOff();
             Assert.All(segments, s => Assert.Equal(Color.black, s.material.GetColor("_RimColor")));
+            digit.TurnSegments(new[] { false, false, false, false, false, false, true });
+            digit.SetColor(Color.green);
+            Assert.Equal(new[] { Color.black, Color.black, Color.black, Color.black, Color.black, Color.black, Color.green }, segments.Select(s => s.material.GetColor("_RimColor")));
 
             var list = new LifeSupportIndicatorsList();
             list.Load(ConfigNode.Parse("indicator {\nname = O2\ncolorOn = 0, 1, 0, 1\ncolorWarn = 1, 1, 0, 1\n}"));

@@ -53,17 +53,16 @@ namespace LifeSupport
 		{
 			UnityGUIFramework.DebugHelper.Debug("ECLSSResourceTank::OnEditorAttach");
 
-			// Each attach adds both resources again, so re-attaching the same part can give it
-			// duplicate Oxygen and Food entries.
+			// A part attached again keeps the resources it already has.
 			var oxyNode = SpaceCenterModule.CreateResourceConfigNode("Oxygen", 200, 200);
 			var foodNode = SpaceCenterModule.CreateResourceConfigNode("Food", 20, 20);
 			
-			PartResource oxygen = part.AddResource(oxyNode);
+			PartResource oxygen = part.Resources["Oxygen"] ?? part.AddResource(oxyNode);
 			// Amount and capacity are set again on the returned resources; this keeps both tanks
 			// full, at 200 oxygen and 20 food.
 			oxygen.maxAmount = 200;
 			oxygen.amount = 200;
-			PartResource food = part.AddResource(foodNode);
+			PartResource food = part.Resources["Food"] ?? part.AddResource(foodNode);
 			food.maxAmount = 20;
 			food.amount = 20;
 
@@ -81,7 +80,7 @@ namespace LifeSupport
 			UnityGUIFramework.DebugHelper.Debug("list = {0}", list != null);
 			if (list != null) {
 				var o2 = list.Select(uiPartActionItem => uiPartActionItem as UIPartActionResourceEditor);
-				var o3 = o2.Where(resItem => resItem == null);
+				var o3 = o2.Where(resItem => resItem != null);
 				
 				foreach (var resItem in o3)
 				{

@@ -23,8 +23,6 @@ namespace LifeSupport
             DebugHelper.Debug("Config node is {0}", configNode != null ? "found" : "not found");
             if (configNode != null)
             {
-                // With the config node present, only these eight settings are read; the food and
-                // water settings keep their default of 0.
                 Consumption = configNode.GetSetting("Consumption", 6.366e-3);
                 Co2Production = configNode.GetSetting("CO2Production", 0.73);
                 WarningThreshold = configNode.GetSetting("WarningThreshold", 0.25);
@@ -33,6 +31,12 @@ namespace LifeSupport
                 EVAOxygenAmount = configNode.GetSetting("EVAOxygenAmount", 137.5);
                 ThreadingDebug = configNode.GetSetting("ThreadingDebug", 0);
                 EVAPropellantAmount = configNode.GetSetting("EVAPropellantAmount", 20.0);
+                FoodConsumptionPerMeal = configNode.GetSetting("FoodConsumptionPerMeal", 1.0);
+                FoodConsumptionIntervalHours = configNode.GetSetting("FoodConsumptionIntervalHours", 3.0);
+                NoFoodTimeoutDays = configNode.GetSetting("NoFoodTimeoutDays", 7.0);
+                WaterConsumptionPerMeal = configNode.GetSetting("WaterConsumptionPerMeal", 0.2);
+                WaterConsumptionIntervalHours = configNode.GetSetting("WaterConsumptionIntervalHours", 1.5);
+                NoWaterTimeoutDays = configNode.GetSetting("NoWaterTimeoutDays", 3.0);
                 Consumptions = configNode.GetNodes("Consumption").Select(x => new Consumption(x)).ToList();
             }
             else

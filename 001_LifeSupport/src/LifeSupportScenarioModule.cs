@@ -42,8 +42,7 @@ namespace LifeSupport
                 runner.Load(ScenarioRunner.fetch);
             }
 
-            // Throws if any scenario has a null moduleRef.
-            DebugHelper.Debug("Scenarios: {0}", string.Join(", ", currentGame.scenarios.Select(x => x.moduleRef.GetType().Name).ToArray()));
+            DebugHelper.Debug("Scenarios: {0}", string.Join(", ", currentGame.scenarios.Where(x => x.moduleRef != null).Select(x => x.moduleRef.GetType().Name).ToArray()));
 
             return currentGame.scenarios.Select(x => x.moduleRef).OfType<LifeSupportScenarioModule>().FirstOrDefault();
         }

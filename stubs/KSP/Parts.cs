@@ -76,6 +76,7 @@ public class PartResourceList : IEnumerable
     public readonly List<PartResource> list;
     internal PartResourceList(IEnumerable<PartResource> resources) { list = resources.ToList(); }
     public List<PartResource> GetAll(int id) { return list.Where(x => x.info.id == id).ToList(); }
+    public PartResource this[string name] { get { return list.FirstOrDefault(x => x.resourceName == name); } }
     public int Count { get { return list.Count; } }
     public IEnumerator GetEnumerator() { return list.GetEnumerator(); }
 }

@@ -16,6 +16,7 @@ namespace LifeSupport.IVA
         /// and fails when it is colored.
         /// </summary>
         private readonly Renderer[] _renders = new Renderer[7];
+        private bool[] _states;
 
         public SevenSegmentDigit(string digitPrefix, InternalProp prop)
         {
@@ -41,7 +42,10 @@ namespace LifeSupport.IVA
             Color = color;
             if (!IsTurnedOn)
                 return;
-            SetupSegments();
+            if (Digit == -1)
+                TurnSegments(_states);
+            else
+                SetupSegments();
         }
 
         private void SetupSegments()
@@ -73,9 +77,10 @@ namespace LifeSupport.IVA
             }
 
             IsTurnedOn = true;
-            // Digit -1 marks a free-form pattern, so a later SetNumber with any real digit always
-            // redraws.
+            // Digit -1 marks a free-form pattern, kept for SetColor, so a later SetNumber with any
+            // real digit always redraws.
             Digit = -1;
+            _states = states;
         }
 
         public void TurnOff()
