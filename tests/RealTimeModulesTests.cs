@@ -216,6 +216,19 @@ namespace LifeSupport.Tests
             Assert.Equal(new[] { 10.0, 5.0, 0.0 }, MonoAmounts(vessel));
         }
 
+        [Fact]
+        public void R4_PrioritySetInFlightStaysWhenTheVesselGoesOnRails()
+        {
+            var vessel = Tanks(true,
+                Part("monoTank", Module("TankPriorityModule", "Priority = 1"), Res("MonoPropellant", 10, 10)),
+                Part("monoTank", Module("TankPriorityModule", "Priority = 2"), Res("MonoPropellant", 10, 10)));
+            vessel.parts[0].FindModulesImplementing<TankPriorityModule>().Single().Priority = 3;
+            Host.Unload(vessel);
+
+            Assert.True(vessel.DrawResource(Mono, 5));
+            Assert.Equal(new[] { 5.0, 10.0 }, MonoAmounts(vessel));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -290,6 +303,13 @@ namespace LifeSupport.Tests
             Assert.Equal(2.0, node.GetSetting("empty", 2.0));
             Assert.Equal(4, node.GetSetting("count", 0));
             Assert.True(node.GetSetting("missing", true));
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            var comma = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            System.Globalization.CultureInfo.CurrentCulture = comma;
+            try { Assert.Equal(1.5, node.GetSetting("rate", 0.0)); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
             node.AddOrSetNodeValue("count", "5");
             node.AddOrSetNodeValue("added", "x");
             Assert.Equal(new[] { "5" }, node.GetValues("count"));

@@ -1,3 +1,4 @@
+using System.Globalization;
 using RealTimeModules;
 
 namespace LifeSupport
@@ -33,8 +34,8 @@ namespace LifeSupport
         public void Save(ConfigNode node)
         {
             node.AddOrSetNodeValue("crewMemberName", Name);
-            node.AddOrSetNodeValue("lastMealUT", LastMealUT.ToString());
-            node.AddOrSetNodeValue("lastDrinkUT", LastDrinkUT.ToString());
+            node.AddOrSetNodeValue("lastMealUT", LastMealUT.ToString(CultureInfo.InvariantCulture));
+            node.AddOrSetNodeValue("lastDrinkUT", LastDrinkUT.ToString(CultureInfo.InvariantCulture));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using RealTimeModules;
 
@@ -33,9 +34,9 @@ namespace LifeSupport {
 
 		protected override IEnumerable<KeyValuePair<string, string>> OnSave()
 		{
-			// Values are written with the current culture's ToString, and OnLoad parses them with
-			// double.Parse. Saves therefore round-trip only under the same culture.
-			return _lastConsuptionUTs.Select(x => new KeyValuePair<string, string>(x.Key, x.Value.ToString()));
+			// Values are written and parsed in the invariant culture, so saves round-trip in any
+			// culture.
+			return _lastConsuptionUTs.Select(x => new KeyValuePair<string, string>(x.Key, x.Value.ToString(CultureInfo.InvariantCulture)));
 		}
 
 		protected override void OnLoad(IDictionary<string, string> sourceData)
@@ -45,7 +46,7 @@ namespace LifeSupport {
 
 			foreach (var item in sourceData)
 			{
-				_lastConsuptionUTs.Add(item.Key, double.Parse(item.Value));
+				_lastConsuptionUTs.Add(item.Key, double.Parse(item.Value, CultureInfo.InvariantCulture));
 			}
 		}
 	}

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -67,19 +68,18 @@ namespace RealTimeModules
             }
             else if (memberAccess.Type == typeof (double))
             {
-                info.Get = () => Convert.ToString(property.Compile()());
-                // Parsing uses the current culture, so a value saved as "1,5" in one locale may
-                // not read back in another.
-                info.Set = x => ((PropertyInfo) memberAccess.Member).SetValue(this, double.Parse(x), null);
+                // Written and parsed in the invariant culture, so a save reads back in any locale.
+                info.Get = () => Convert.ToString(property.Compile()(), CultureInfo.InvariantCulture);
+                info.Set = x => ((PropertyInfo) memberAccess.Member).SetValue(this, double.Parse(x, CultureInfo.InvariantCulture), null);
                 info.SetDefault =
-                    () => info.Set(defaultValue != null ? defaultValue.ToString() : string.Empty);
+                    () => info.Set(defaultValue != null ? Convert.ToString(defaultValue, CultureInfo.InvariantCulture) : string.Empty);
             }
             else if (memberAccess.Type == typeof (float))
             {
-                info.Get = () => Convert.ToString(property.Compile()());
-                info.Set = x => ((PropertyInfo) memberAccess.Member).SetValue(this, float.Parse(x), null);
+                info.Get = () => Convert.ToString(property.Compile()(), CultureInfo.InvariantCulture);
+                info.Set = x => ((PropertyInfo) memberAccess.Member).SetValue(this, float.Parse(x, CultureInfo.InvariantCulture), null);
                 info.SetDefault =
-                    () => info.Set(defaultValue != null ? defaultValue.ToString() : string.Empty);
+                    () => info.Set(defaultValue != null ? Convert.ToString(defaultValue, CultureInfo.InvariantCulture) : string.Empty);
             }
             else if (memberAccess.Type == typeof (string))
             {

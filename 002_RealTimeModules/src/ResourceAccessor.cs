@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace RealTimeModules {
@@ -18,15 +19,15 @@ namespace RealTimeModules {
 
 		public ResourceAccessor(ProtoPartResourceSnapshot resource, ProtoPartSnapshot part) {
 			_refresh = () => {
-				Amount = double.Parse(resource.resourceValues.GetValue("amount"));
-				Capacity = double.Parse(resource.resourceValues.GetValue("maxAmount"));
+				Amount = double.Parse(resource.resourceValues.GetValue("amount"), CultureInfo.InvariantCulture);
+				Capacity = double.Parse(resource.resourceValues.GetValue("maxAmount"), CultureInfo.InvariantCulture);
 				IsEnabled = bool.Parse(resource.resourceValues.GetValue("flowState"));
 			};
 
 			_setAmount = x => {
 				// Writes the saved value and the cached Amount together so a read right after
 				// agrees without a refresh.
-				resource.resourceValues.SetValue("amount", x.ToString());
+				resource.resourceValues.SetValue("amount", x.ToString(CultureInfo.InvariantCulture));
 				Amount = x;
 			};
 

@@ -1,12 +1,12 @@
 namespace RealTimeModules
 {
     /// <summary>
-    /// Exposes a per-part tank priority in the in-flight part menu; it is not saved with the craft,
-    /// because isPersistant is false.
+    /// Exposes a per-part tank priority in the in-flight part menu; it is saved with the craft, so
+    /// vessels on rails read it from their snapshot.
     /// </summary>
     public class TankPriorityModule : PartModule
     {
-        [KSPField(isPersistant = false, guiActive = true, guiName = "Tank Priority")]
+        [KSPField(isPersistant = true, guiActive = true, guiName = "Tank Priority")]
         public int Priority;
     }
 }

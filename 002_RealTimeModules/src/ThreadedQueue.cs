@@ -39,9 +39,8 @@ namespace RealTimeModules
                 var thread = new Thread(ThreadFunction);
                 _threads.Add(thread);
 
-                // throttle is true, so the statistics stopwatches are never created and reading
-                // their properties throws.
-                _threadStatistics.Add(thread, new ThreadStatistics(thread.ManagedThreadId, true));
+                // Statistics are kept for every thread, so GetThreadStatistics returns timings.
+                _threadStatistics.Add(thread, new ThreadStatistics(thread.ManagedThreadId, false));
 
                 thread.Start(_threadStatistics[thread]);
             }

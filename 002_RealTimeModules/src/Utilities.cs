@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 
 namespace RealTimeModules
@@ -7,14 +8,14 @@ namespace RealTimeModules
     {
         /// <summary>
         /// A missing or empty value yields the default; a malformed one throws. Parsing uses the
-        /// current culture, so "1.5" can fail where the decimal separator is a comma.
+        /// invariant culture, so "1.5" reads the same whatever the machine's decimal separator.
         /// </summary>
         public static double GetSetting(this ConfigNode configNode, string name, double defaultValue)
         {
             var value = configNode.GetValue(name);
             if (string.IsNullOrEmpty(value))
                 return defaultValue;
-            return double.Parse(value);
+            return double.Parse(value, CultureInfo.InvariantCulture);
         }
 
         public static int GetSetting(this ConfigNode configNode, string name, int defaultValue)

@@ -2,6 +2,7 @@ namespace RealTimeModules
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     
     public static class VesselHelpers
@@ -21,8 +22,8 @@ namespace RealTimeModules
                         {
                             continue;
                         }
-                        var resAmount = double.Parse(res.resourceValues.GetValue("amount"));
-                        var resCapacity = double.Parse(res.resourceValues.GetValue("maxAmount"));
+                        var resAmount = double.Parse(res.resourceValues.GetValue("amount"), CultureInfo.InvariantCulture);
+                        var resCapacity = double.Parse(res.resourceValues.GetValue("maxAmount"), CultureInfo.InvariantCulture);
                         var resFlowState = bool.Parse(res.resourceValues.GetValue("flowState"));
                         // Tanks with flow disabled add neither amount nor capacity, so they are
                         // invisible to callers of these totals.
@@ -74,8 +75,8 @@ namespace RealTimeModules
                             result.Add(res.resourceName, new VesselResourceInfo(res.resourceName));
                         }
                         var info = result[res.resourceName];
-                        var resAmount = double.Parse(res.resourceValues.GetValue("amount"));
-                        var resCapacity = double.Parse(res.resourceValues.GetValue("maxAmount"));
+                        var resAmount = double.Parse(res.resourceValues.GetValue("amount"), CultureInfo.InvariantCulture);
+                        var resCapacity = double.Parse(res.resourceValues.GetValue("maxAmount"), CultureInfo.InvariantCulture);
                         var resFlowState = bool.Parse(res.resourceValues.GetValue("flowState"));
                         if (resFlowState)
                         {
@@ -125,13 +126,13 @@ namespace RealTimeModules
             /// </summary>
             public ResourceAccessor(ProtoPartResourceSnapshot resource, ProtoPartSnapshot part)
             {
-                Amount = double.Parse(resource.resourceValues.GetValue("amount"));
-                Capacity = double.Parse(resource.resourceValues.GetValue("maxAmount"));
+                Amount = double.Parse(resource.resourceValues.GetValue("amount"), CultureInfo.InvariantCulture);
+                Capacity = double.Parse(resource.resourceValues.GetValue("maxAmount"), CultureInfo.InvariantCulture);
                 IsEnabled = bool.Parse(resource.resourceValues.GetValue("flowState"));
 
                 _setAmount = x =>
                 {
-                    resource.resourceValues.SetValue("amount", x.ToString());
+                    resource.resourceValues.SetValue("amount", x.ToString(CultureInfo.InvariantCulture));
                     Amount = x;
                 };
 

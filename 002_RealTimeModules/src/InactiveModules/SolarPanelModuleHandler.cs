@@ -36,9 +36,9 @@ namespace RealTimeModules.InactiveModules
             var result = new SolarPanelConfig();
 
             result.PowerCurve = new FloatCurve();
-            // Throws if the part lacks powerCurve or chargeRate; parsing uses the current culture.
+            // Throws if the part lacks powerCurve or chargeRate; parsing uses the invariant culture.
             result.PowerCurve.Load(node.GetNode("powerCurve"));
-            result.ChargeRate = double.Parse(node.GetValue("chargeRate"));
+            result.ChargeRate = double.Parse(node.GetValue("chargeRate"), System.Globalization.CultureInfo.InvariantCulture);
 
             return result;
         }
