@@ -41,8 +41,7 @@ namespace RealTimeModules
         /// </summary>
         protected void RegisterProperty<T>(Expression<Func<T>> property, T defaultValue = default(T))
         {
-            var lambda = property as LambdaExpression;
-            var memberAccess = lambda.Body as MemberExpression;
+            var memberAccess = property.Body as MemberExpression;
 
             if (memberAccess == null)
                 throw new Exception(

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -48,7 +47,7 @@ namespace RealTimeModules
 
         static RealTimeVesselHandlersFramework()
         {
-            DebugHelper.Debug("RealTimeVesselHandlersFramework version {0} is starting up", Version.ToString(CultureInfo.InvariantCulture));
+            DebugHelper.Debug("RealTimeVesselHandlersFramework version {0} is starting up", Version);
             RegisterModules();
         }
 

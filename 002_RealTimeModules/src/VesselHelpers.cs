@@ -191,7 +191,7 @@ namespace RealTimeModules
         /// </summary>
         private static IList<IList<T>> GroupPartsBySymmetry<T>(IList<T> source, Func<T, IList<int>> getSymmentryIndices)
         {
-            var resources = new List<IList<T>>();
+            var groups = new List<IList<T>>();
             var processedIndices = new HashSet<int>();
 
             for (var index = 0; index < source.Count; index++)
@@ -221,10 +221,10 @@ namespace RealTimeModules
                     }
                 }
 
-                resources.Add(group);
+                groups.Add(group);
             }
 
-            return resources;
+            return groups;
         }
 
         /// <summary>
@@ -266,8 +266,7 @@ namespace RealTimeModules
                     var diff = second != null ? first.Key - second.Key : first.Key;
                     int count = first.Count();
 
-                    var toDraw = diff*count;
-                    var actualToDraw = toDraw;
+                    var actualToDraw = diff*count;
                     if (actualToDraw > Math.Abs(amountToDrawLeft))
                     {
                         actualToDraw = Math.Abs(amountToDrawLeft);
@@ -374,8 +373,7 @@ namespace RealTimeModules
 
             foreach (var group in partSymmetryGroups)
             {
-                var part = group;
-                var allResources = part.SelectMany(x => GetPartResources(resource.id, x)).Select(x => new RealTimeModules.ResourceAccessor(x)).ToList();
+                var allResources = group.SelectMany(x => GetPartResources(resource.id, x)).Select(x => new RealTimeModules.ResourceAccessor(x)).ToList();
 
                 if (allResources.Any())
                 {

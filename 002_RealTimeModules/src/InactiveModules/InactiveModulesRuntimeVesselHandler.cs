@@ -87,8 +87,8 @@ namespace RealTimeModules.InactiveModules
                 {
                     // True when the type does not implement the interface, so those types are
                     // skipped.
-                    var isHandler = type.GetInterfaces().All(x => x != typeof(IInactivePartModuleHandler));
-                    if (isHandler)
+                    var isNotHandler = type.GetInterfaces().All(x => x != typeof(IInactivePartModuleHandler));
+                    if (isNotHandler)
                         continue;
 
                     var attributes = type.GetCustomAttributes(typeof(InactivePartModuleHandlerAttribute), false);
@@ -198,11 +198,10 @@ namespace RealTimeModules.InactiveModules
             }
 
             var bodies = FlightGlobals.fetch.bodies;
-            var earth = _sun;
-            var earthPos = earth.position;
+            var sunPos = _sun.position;
             var vesselPos = vessel.GetWorldPos3D();
             // Distance from the sun to the vessel, passed to handlers as the sun distance.
-            var earthToVesselLength = (vesselPos - earthPos).magnitude;
+            var sunToVesselLength = (vesselPos - sunPos).magnitude;
 
             var isInShadow = false;
 
@@ -210,20 +209,20 @@ namespace RealTimeModules.InactiveModules
             // as seen from the sun.
             foreach (var body in bodies)
             {
-                if (ReferenceEquals(body, earth))
+                if (ReferenceEquals(body, _sun))
                     continue;
 
-                var dirToEarth = body.position - earthPos;
-                var distance = dirToEarth.magnitude;
+                var sunToBody = body.position - sunPos;
+                var distance = sunToBody.magnitude;
 
                 // Bodies farther from the sun than the vessel cannot shade it.
-                if (distance > earthToVesselLength)
+                if (distance > sunToVesselLength)
                     continue;
 
                 // Angular radius seen from the sun, e.g. radius 600 at distance 600000 gives about
                 // 0.001 radians.
                 var radiusAngle = Math.Atan(body.Radius / distance);
-                var angleToVessel = Vector3d.Dot(dirToEarth.normalized, (vesselPos - earthPos).normalized);
+                var angleToVessel = Vector3d.Dot(sunToBody.normalized, (vesselPos - sunPos).normalized);
                 // Rounding can push the dot product just past ±1, where Acos returns NaN.
                 if (angleToVessel > 1.0)
                     angleToVessel = 1.0;
@@ -239,7 +238,7 @@ namespace RealTimeModules.InactiveModules
             }
 
 
-            ProcessVessel(vessel, earthToVesselLength, isInShadow, timeDelta);
+            ProcessVessel(vessel, sunToVesselLength, isInShadow, timeDelta);
         }
     }
 }
