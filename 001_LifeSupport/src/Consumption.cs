@@ -59,8 +59,7 @@ namespace LifeSupport
             // Waste is the consumed amount scaled by the density ratio of the two resources. For
             // example, 1 unit at density 0.002 becoming waste at density 0.001 gives 2 units.
             // WasteMassFraction is not part of this value.
-            double f = ResourceDef.density / WasteResourceDef.density;
-            WasteAmount = Amount * f;
+            WasteAmount = Amount * (ResourceDef.density / WasteResourceDef.density);
 
             DebugHelper.Debug("Loaded consumption: {0} of {1} every {2} seconds -> {3} of {4}, timeout {5}, waste fraction {6}", Amount, Resource, Interval, WasteAmount, WasteResource, NoResourceTimeout, WasteMassFraction);
 

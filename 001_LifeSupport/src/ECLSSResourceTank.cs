@@ -79,10 +79,10 @@ namespace LifeSupport
 
 			UnityGUIFramework.DebugHelper.Debug("list = {0}", list != null);
 			if (list != null) {
-				var o2 = list.Select(uiPartActionItem => uiPartActionItem as UIPartActionResourceEditor);
-				var o3 = o2.Where(resItem => resItem != null);
+				var editorsOrNull = list.Select(uiPartActionItem => uiPartActionItem as UIPartActionResourceEditor);
+				var resourceEditors = editorsOrNull.Where(resItem => resItem != null);
 				
-				foreach (var resItem in o3)
+				foreach (var resItem in resourceEditors)
 				{
 				}
 			}

@@ -63,10 +63,8 @@ namespace LifeSupport
 
             // Places the window 40 pixels in from the bottom-right corner of the screen at
             // creation time.
-            var left = (float)Display.main.renderingWidth - _eclssGUIWindow.Width - 40;
-            var top = (float)Display.main.renderingHeight - _eclssGUIWindow.Height - 40;
-            _eclssGUIWindow.Left = left;
-            _eclssGUIWindow.Top = top;
+            _eclssGUIWindow.Left = Display.main.renderingWidth - _eclssGUIWindow.Width - 40;
+            _eclssGUIWindow.Top = Display.main.renderingHeight - _eclssGUIWindow.Height - 40;
         }
 
         [KSPEvent(name = "TOGGLE_ECLSS_GUI", guiName = "Toggle ECLSS GUI", guiActive = true)]
@@ -96,13 +94,8 @@ namespace LifeSupport
                 return;
             }
 
-            var crewAmount = ext.CrewCount;
-            var time = ext.EstimatedTime;
-            var timeStatus = ext.TimeStatus;
-            var isInAtmosphere = ext.IsInAtmosphere;
-
-            _eclssGUIWindow.UpdateData(ext.O2Amount, ext.Co2Amount, crewAmount, time, ext.EstimatedCurrentTime, isInAtmosphere);
-            switch (timeStatus)
+            _eclssGUIWindow.UpdateData(ext.O2Amount, ext.Co2Amount, ext.CrewCount, ext.EstimatedTime, ext.EstimatedCurrentTime, ext.IsInAtmosphere);
+            switch (ext.TimeStatus)
             {
                 case TimeStatus.Normal:
                     _eclssGUIWindow.SetEstimatedTimeStyle(Color.green, FontStyle.Normal);

@@ -214,10 +214,10 @@ namespace LifeSupport
             VesselHelpers.DrawResource(data.from.vessel, LifeSupportVesselHandler.OxygenResourceDefinition, toTransfer);
             VesselHelpers.DrawResource(data.to.vessel, LifeSupportVesselHandler.OxygenResourceDefinition, -toTransfer);
 
-            double o2Resources2, o2Amount2, co2Resources2, co2Amount2;
-            LifeSupportVesselHelpers.GetVesselECLSSResources(data.to.vessel, out o2Resources2, out o2Amount2, out co2Resources2, out co2Amount2);
+            double evaO2Resources, evaO2Amount, evaCo2Resources, evaCo2Amount;
+            LifeSupportVesselHelpers.GetVesselECLSSResources(data.to.vessel, out evaO2Resources, out evaO2Amount, out evaCo2Resources, out evaCo2Amount);
             DebugHelper.Debug(
-                "Vessel '{0}', O2 {1:f8}/{2:f8}, CO2 {3:f8}/{4:f8}", data.to.vessel.vesselName, o2Resources2, o2Amount2, co2Resources2, co2Amount2
+                "Vessel '{0}', O2 {1:f8}/{2:f8}, CO2 {3:f8}/{4:f8}", data.to.vessel.vesselName, evaO2Resources, evaO2Amount, evaCo2Resources, evaCo2Amount
             );
 
             // RCS propellant

@@ -33,13 +33,13 @@ namespace LifeSupport
                 return (LifeSupportScenarioModule)module.moduleRef;
             }
 
-            var runner = currentGame.AddProtoScenarioModule(typeof(LifeSupportScenarioModule), GameScenes.FLIGHT, GameScenes.SPACECENTER, GameScenes.TRACKSTATION, GameScenes.EDITOR, GameScenes.PSYSTEM);
+            var protoModule = currentGame.AddProtoScenarioModule(typeof(LifeSupportScenarioModule), GameScenes.FLIGHT, GameScenes.SPACECENTER, GameScenes.TRACKSTATION, GameScenes.EDITOR, GameScenes.PSYSTEM);
 
             DebugHelper.Debug("LifeSupportScenarioModule::GetModule HighLogic.LoadedScene {0}", HighLogic.LoadedScene);
 
-            if (runner.targetScenes.Contains(HighLogic.LoadedScene))
+            if (protoModule.targetScenes.Contains(HighLogic.LoadedScene))
             {
-                runner.Load(ScenarioRunner.fetch);
+                protoModule.Load(ScenarioRunner.fetch);
             }
 
             DebugHelper.Debug("Scenarios: {0}", string.Join(", ", currentGame.scenarios.Where(x => x.moduleRef != null).Select(x => x.moduleRef.GetType().Name).ToArray()));

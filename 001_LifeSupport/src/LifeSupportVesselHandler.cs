@@ -53,11 +53,8 @@ namespace LifeSupport
                 // null and is passed on as null.
                 _notificationGUI = new UI.LifeSupportNotificationGUI("ECLSS Warning", LifeSupportController.Framework);
 
-                var xPos = Display.main.renderingWidth / 2 - _notificationGUI.Width / 2.0f;
-                var yPos = Display.main.renderingHeight / 2 - _notificationGUI.Height / 2.0f;
-
-                _notificationGUI.Left = xPos;
-                _notificationGUI.Top = yPos;
+                _notificationGUI.Left = Display.main.renderingWidth / 2 - _notificationGUI.Width / 2.0f;
+                _notificationGUI.Top = Display.main.renderingHeight / 2 - _notificationGUI.Height / 2.0f;
             }
 
             LifeSupportController.Start(isFlight);

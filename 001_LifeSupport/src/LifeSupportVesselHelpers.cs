@@ -48,15 +48,15 @@ namespace LifeSupport
 
             double value = Double.NaN;
 
-            double consumptionAmount;
-            double consumptionCapacity = -1;
+            double oxygenAmount;
+            double oxygenCapacity = -1;
 
 
-            vessel.GetVesselResource(LifeSupportVesselHandler.OxygenResourceDefinition, out consumptionAmount, out consumptionCapacity);
+            vessel.GetVesselResource(LifeSupportVesselHandler.OxygenResourceDefinition, out oxygenAmount, out oxygenCapacity);
 
             if (crewCount > 0)
             {
-                value = (consumptionAmount * (percent / 100)) / (LifeSupportController.Consumption * crewCount);
+                value = (oxygenAmount * (percent / 100)) / (LifeSupportController.Consumption * crewCount);
             }
 
             return value;
@@ -71,14 +71,14 @@ namespace LifeSupport
 
             double value = Double.NaN;
 
-            double consumptionAmount;
-            double consumptionCapacity;
+            double oxygenAmount;
+            double oxygenCapacity;
 
-            vessel.GetVesselResource(LifeSupportVesselHandler.OxygenResourceDefinition, out consumptionAmount, out consumptionCapacity);
+            vessel.GetVesselResource(LifeSupportVesselHandler.OxygenResourceDefinition, out oxygenAmount, out oxygenCapacity);
 
             if (crewCount > 0)
             {
-                value = (consumptionCapacity * (percent / 100)) / (LifeSupportController.Consumption * crewCount);
+                value = (oxygenCapacity * (percent / 100)) / (LifeSupportController.Consumption * crewCount);
             }
 
             return value;
@@ -95,30 +95,28 @@ namespace LifeSupport
             if (crewCount == 0)
                 return 100;
 
-            double consumptionAmount;
-            double consumptionCapacity;
+            double oxygenAmount;
+            double oxygenCapacity;
 
-            vessel.GetVesselResource(LifeSupportVesselHandler.OxygenResourceDefinition, out consumptionAmount, out consumptionCapacity);
+            vessel.GetVesselResource(LifeSupportVesselHandler.OxygenResourceDefinition, out oxygenAmount, out oxygenCapacity);
 
 
-            double maxRemain = consumptionCapacity / (LifeSupportController.Consumption * crewCount);
-            double remain = consumptionAmount / (LifeSupportController.Consumption * crewCount);
+            double maxRemain = oxygenCapacity / (LifeSupportController.Consumption * crewCount);
+            double remain = oxygenAmount / (LifeSupportController.Consumption * crewCount);
 
-            double imgWidth = (remain * 100) / maxRemain;
-
-            return Math.Round(imgWidth, 1);
+            return Math.Round((remain * 100) / maxRemain, 1);
         }
 
         internal static TimeStatus GetAliveTimeStatus(this Vessel vessel)
         {
             int crewCount = vessel.GetCurrentCrewCount();
 
-            double consumptionAmount;
-            double consumptionCapacity;
+            double oxygenAmount;
+            double oxygenCapacity;
 
-            vessel.GetVesselResource(LifeSupportVesselHandler.OxygenResourceDefinition, out consumptionAmount, out consumptionCapacity);
+            vessel.GetVesselResource(LifeSupportVesselHandler.OxygenResourceDefinition, out oxygenAmount, out oxygenCapacity);
 
-            return GetAliveTimeStatus(vessel, crewCount, consumptionAmount, consumptionCapacity);
+            return GetAliveTimeStatus(vessel, crewCount, oxygenAmount, oxygenCapacity);
         }
 
         /// <summary>

@@ -34,10 +34,10 @@ namespace LifeSupport
                var resCollection = proto.partPrefab.gameObject.GetComponents<PartResource>();
 
                // The propellant limit is only replaced if the prefab carries that resource.
-               var find = resCollection.FirstOrDefault(x => x.resourceName == "EVA Propellant");
+               var evaPropellant = resCollection.FirstOrDefault(x => x.resourceName == "EVA Propellant");
 
-               if (find != null)
-                   find.maxAmount = LifeSupportController.EVAPropellantAmount;
+               if (evaPropellant != null)
+                   evaPropellant.maxAmount = LifeSupportController.EVAPropellantAmount;
 
                 ConfigNode oxyNode = CreateResourceConfigNode("Oxygen", capacity, capacity);
                 PartResource oxygen = proto.partPrefab.gameObject.AddComponent<PartResource>();

@@ -37,10 +37,8 @@ namespace LifeSupport
 
             // Anchors the window near the bottom-right corner: 40 pixels from the right edge and
             // 80 from the bottom, measured from its own size.
-            float left = Display.main.renderingWidth - _mapViewWindow.Width - 40;
-            float top = Display.main.renderingHeight - _mapViewWindow.Height - 80;
-            _mapViewWindow.Left = left;
-            _mapViewWindow.Top = top;
+            _mapViewWindow.Left = Display.main.renderingWidth - _mapViewWindow.Width - 40;
+            _mapViewWindow.Top = Display.main.renderingHeight - _mapViewWindow.Height - 80;
         }
 
         private void InitGUI()
@@ -241,15 +239,10 @@ namespace LifeSupport
 
             VesselECLSSExtension vesselInfo = _focusedVessel.GetVesselInfo();
 
-            int crewCount = vesselInfo.CrewCount;
-            double estimatedTime = vesselInfo.EstimatedTime;
-            TimeStatus timeStatus = vesselInfo.TimeStatus;
-            bool inAtmosphere = vesselInfo.IsInAtmosphere;
+            _mapViewWindow.UpdateData(vesselInfo.O2Amount, vesselInfo.Co2Amount, vesselInfo.CrewCount,
+                                      vesselInfo.EstimatedTime, vesselInfo.EstimatedCurrentTime, vesselInfo.IsInAtmosphere);
 
-            _mapViewWindow.UpdateData(vesselInfo.O2Amount, vesselInfo.Co2Amount, crewCount,
-                                      estimatedTime, vesselInfo.EstimatedCurrentTime,  inAtmosphere);
-
-            switch (timeStatus)
+            switch (vesselInfo.TimeStatus)
             {
                 case TimeStatus.Normal:
                     _mapViewWindow.SetEstimatedTimeStyle(Color.green, FontStyle.Normal);

@@ -106,7 +106,7 @@ namespace LifeSupport.UI {
                             int index = _resourceIndices.IndexOf(input.name);
                             // Inputs or outputs with no matching column are skipped.
                             if (index == -1) continue;
-                            line.Value[index] = -(double) input.rate;
+                            line.Value[index] = -input.rate;
                         }
 
                         foreach (ModuleGenerator.GeneratorResource output in regen.Outputs) {

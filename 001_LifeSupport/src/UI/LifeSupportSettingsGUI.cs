@@ -46,21 +46,19 @@ namespace LifeSupport.UI
         /// </summary>
         public event Action<double, double> Save;
 
-        protected virtual void OnSave(double arg1, double arg2)
+        protected virtual void OnSave(double warningLevel, double finalWarningLevel)
         {
             Action<double, double> handler = Save;
-            if (handler != null) handler(arg1, arg2);
+            if (handler != null) handler(warningLevel, finalWarningLevel);
         }
 
         public double WarningLevel
         {
             get
             {
-                double val = _slWarning.Value;
                 // Rounds to one decimal so the saved value matches the "{0:f1}%" label, e.g. 12.34
                 // becomes 12.3.
-                val = Math.Round(val, 1);
-                return val;
+                return Math.Round(_slWarning.Value, 1);
             }
         }
 
@@ -68,9 +66,7 @@ namespace LifeSupport.UI
         {
             get
             {
-                double val = _slFinalWarning.Value;
-                val = Math.Round(val, 1);
-                return val;
+                return Math.Round(_slFinalWarning.Value, 1);
             }
         }
 

@@ -40,8 +40,7 @@ namespace LifeSupport.UI
                     _tableEntries.Add(vessel, new TableEntry(vessel));
                 }
 
-                VesselResourceInfo resInfo = _vesselResources[vessel];
-                resInfo.Update();
+                _vesselResources[vessel].Update();
             }
 
             // Loops over a copy because entries cannot be removed from a dictionary while its
@@ -198,7 +197,7 @@ namespace LifeSupport.UI
                                   };
                 RootControl.Children.Add(TimeTextBox);
 
-                Time2TextBox = new TextBoxControl
+                TimeCurrentTextBox = new TextBoxControl
                 {
                     Width = 170,
                     Text = vessel.name,
@@ -206,7 +205,7 @@ namespace LifeSupport.UI
                     Enabled = false,
                     Style = FontStyle.Normal
                 };
-                RootControl.Children.Add(Time2TextBox);
+                RootControl.Children.Add(TimeCurrentTextBox);
             }
 
             public Vessel Vessel { get; private set; }
@@ -220,7 +219,7 @@ namespace LifeSupport.UI
 
             public TextBoxControl TimeTextBox { get; private set; }
 
-            public TextBoxControl Time2TextBox { get; private set; }
+            public TextBoxControl TimeCurrentTextBox { get; private set; }
 
             public void Update(VesselResourceInfo resourceInfo)
             {
@@ -230,7 +229,7 @@ namespace LifeSupport.UI
                 O2TextBox.Text = string.Format("{0:f4}", resourceInfo.O2Amount);
                 Co2TextBox.Text = string.Format("{0:f4}", resourceInfo.Co2Amount);
                 TimeTextBox.Text = LifeSupportVesselHandler.FormatTime(resourceInfo.EstimatedTime, resourceInfo.IsInAtmosphere);
-                Time2TextBox.Text = LifeSupportVesselHandler.FormatTime(resourceInfo.EstimatedTimeCurrent, resourceInfo.IsInAtmosphere);
+                TimeCurrentTextBox.Text = LifeSupportVesselHandler.FormatTime(resourceInfo.EstimatedTimeCurrent, resourceInfo.IsInAtmosphere);
 
                 switch(resourceInfo.TimeStatus)
                 {

@@ -44,14 +44,14 @@ namespace LifeSupport.UI
                 return;
 
             // SetVessel must have been called with a non-null vessel before this window renders.
-            var resourcesDisplay = _vessel.GetVesselResources();
+            var vesselResources = _vessel.GetVesselResources();
 
-            foreach (var resName in _resourceEntries.Values)
+            foreach (var entry in _resourceEntries.Values)
             {
-                resName.Updated = false;
+                entry.Updated = false;
             }
 
-            foreach (var currentResource in resourcesDisplay)
+            foreach (var currentResource in vesselResources)
             {
                 if (!_resourceEntries.ContainsKey(currentResource.Key))
                     _resourceEntries.Add(currentResource.Key, new ResourceEntry(currentResource.Key));
