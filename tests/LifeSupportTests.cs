@@ -27,7 +27,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L1_CrewedVesselsBreatheLoadedOrNotButDebrisDoesNot()
+        public void CrewedVesselsBreatheLoadedOrNotButDebrisDoesNot()
         {
             Start(GameScenes.FLIGHT,
                 Vessel("Ship", 100000, "", Part("mk1pod", Crew("Jeb"), Crew("Bill"), Res("Oxygen", 100, 100), Res("CO2", 0, 100))),
@@ -44,7 +44,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L1_CandleRefillsOxygenAndWithoutEitherTheCrewDies()
+        public void CandleRefillsOxygenAndWithoutEitherTheCrewDies()
         {
             Start(GameScenes.SPACECENTER,
                 Vessel("Candle", 100000, "", Part("mk1pod", Crew("Jeb"), Res("Oxygen", 0, 200), Res("O2 Candle", 2, 2))),
@@ -60,7 +60,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L1_NothingIsDrawnSplashedOrInBreathableAir()
+        public void NothingIsDrawnSplashedOrInBreathableAir()
         {
             Start(GameScenes.SPACECENTER,
                 Vessel("Low", 10000, "sit = FLYING", Pod("Jeb", 50)),
@@ -75,7 +75,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L2_LowOxygenPausesTheGameWithAWarningUntilIgnored()
+        public void LowOxygenPausesTheGameWithAWarningUntilIgnored()
         {
             Start(GameScenes.FLIGHT, Vessel("Ship", 100000, "", Pod("Jeb", 20)));
 
@@ -99,7 +99,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L2_SavedModulesGetTheFinalWarningAndTheirFlagsResetAboveTheLevel()
+        public void SavedModulesGetTheFinalWarningAndTheirFlagsResetAboveTheLevel()
         {
             Start(GameScenes.FLIGHT,
                 Vessel("Ship", 100000, "", Pod("Jeb", 100)),
@@ -119,7 +119,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L2_FurtherWarningsQueueAndSwitchToVesselFocusesIt()
+        public void FurtherWarningsQueueAndSwitchToVesselFocusesIt()
         {
             Start(GameScenes.FLIGHT, Vessel("Ship", 100000, "", Pod("Jeb", 100)), Vessel("Far", 500000, "", Pod("Bob", 100)));
             var notification = new LifeSupportNotificationGUI("Alert", new GUIFramework());
@@ -142,7 +142,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L7_SpaceCentreFitsTheEvaPrefabOnce()
+        public void SpaceCentreFitsTheEvaPrefabOnce()
         {
             Start(GameScenes.SPACECENTER);
             Host.EnterScene(GameScenes.SPACECENTER);
@@ -164,7 +164,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L8_EvaTakesOxygenAndPropellantIntoTheSuitAndBoardingReturnsThem()
+        public void EvaTakesOxygenAndPropellantIntoTheSuitAndBoardingReturnsThem()
         {
             var eva = EvaScene(300);
             var ship = Find("Ship");
@@ -191,7 +191,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L8_EvaTakesHalfTheShipsOxygenWhenItHoldsLessThanASuit()
+        public void EvaTakesHalfTheShipsOxygenWhenItHoldsLessThanASuit()
         {
             var eva = EvaScene(100);
             Assert.Equal(50, Amount(eva, "Oxygen"));
@@ -199,7 +199,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L9_RegeneratorTogglesAndConvertsOnALoadedVessel()
+        public void RegeneratorTogglesAndConvertsOnALoadedVessel()
         {
             Start(GameScenes.FLIGHT, Vessel("Lab", 100000, "",
                 Part("mk1pod", Res("ElectricCharge", 50, 50), Res("CO2", 10, 100), Res("Oxygen", 0, 100)),
@@ -223,7 +223,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L13_ConfigurationIsReadAtStartUp()
+        public void ConfigurationIsReadAtStartUp()
         {
             Assert.Equal(0.85, LifeSupportController.Co2Production);
             Assert.Equal(Breath, LifeSupportController.Consumption);
@@ -240,7 +240,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L16_ScenarioModuleLoadsAndSavesItsCrewRecords()
+        public void ScenarioModuleLoadsAndSavesItsCrewRecords()
         {
             StartWithScenarios(GameScenes.SPACECENTER,
                 "SCENARIO {\nname = LifeSupportScenarioModule\nscene = SPACECENTER, FLIGHT\nCrewMemberData {\ncrewMemberName = Jeb\nlastMealUT = 12\nlastDrinkUT = 34\n}\n}");
@@ -256,7 +256,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L16_GetModuleAddsTheScenarioBesideOnesNotLoadedInThisScene()
+        public void GetModuleAddsTheScenarioBesideOnesNotLoadedInThisScene()
         {
             StartWithScenarios(GameScenes.SPACECENTER, "SCENARIO {\nname = CrewDataScenarioModule\nscene = FLIGHT\n}");
             Assert.NotNull(LifeSupportScenarioModule.GetModule());

@@ -54,7 +54,7 @@ namespace LifeSupport.Tests
         private static readonly string Air = Res("Oxygen", 100, 100);
 
         [Fact]
-        public void R1_FlightModuleRunsHandlersForLoadedAndUnloadedVesselsByPriorityThenAppliesCrewDeath()
+        public void FlightModuleRunsHandlersForLoadedAndUnloadedVesselsByPriorityThenAppliesCrewDeath()
         {
             Start(GameScenes.FLIGHT,
                 Vessel("Near", 100000, "", Part("mk1pod", Crew("Jeb"), Air)),
@@ -96,7 +96,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void R2_UnloadedPartModulesChargeDrawAndConvert()
+        public void UnloadedPartModulesChargeDrawAndConvert()
         {
             var panel = Part("solarPanels5", Module("ModuleDeployableSolarPanel", "stateString = EXTENDED"));
             Start(GameScenes.SPACECENTER,
@@ -146,7 +146,7 @@ namespace LifeSupport.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void R3_VesselResourceCallsWorkOnLoadedAndPackedVessels(bool loaded)
+        public void VesselResourceCallsWorkOnLoadedAndPackedVessels(bool loaded)
         {
             var vessel = Tanks(loaded,
                 Part("mk1pod", Crew("Jeb"), Crew("Bill"), Res("MonoPropellant", 10, 10), Res("ElectricCharge", 5, 20)),
@@ -185,7 +185,7 @@ namespace LifeSupport.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void R3_DrawLevelsSymmetryGroupsAndNegativeAmountsFill(bool loaded)
+        public void DrawLevelsSymmetryGroupsAndNegativeAmountsFill(bool loaded)
         {
             var vessel = Tanks(loaded,
                 Part("monoTank", "sym = 1", "sym = 2", Res("MonoPropellant", 10, 10)),
@@ -204,7 +204,7 @@ namespace LifeSupport.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void R4_TankPriorityDecidesWhichTanksAreDrawnFirst(bool loaded)
+        public void TankPriorityDecidesWhichTanksAreDrawnFirst(bool loaded)
         {
             var vessel = Tanks(loaded,
                 Part("monoTank", Module("TankPriorityModule", "Priority = 1"), Res("MonoPropellant", 10, 10)),
@@ -217,7 +217,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void R4_PrioritySetInFlightStaysWhenTheVesselGoesOnRails()
+        public void PrioritySetInFlightStaysWhenTheVesselGoesOnRails()
         {
             var vessel = Tanks(true,
                 Part("monoTank", Module("TankPriorityModule", "Priority = 1"), Res("MonoPropellant", 10, 10)),
@@ -232,7 +232,7 @@ namespace LifeSupport.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void R3_TransactionIsLimitedByOutputRoomAndAllOrNothingWithoutPartial(bool loaded)
+        public void TransactionIsLimitedByOutputRoomAndAllOrNothingWithoutPartial(bool loaded)
         {
             var vessel = Tanks(loaded, Part("mk1pod", Res("MonoPropellant", 8, 10), Res("ElectricCharge", 20, 20)));
             var inputs = new List<KeyValuePair<PartResourceDefinition, double>> { new KeyValuePair<PartResourceDefinition, double>(Charge, 10) };
@@ -247,7 +247,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void R5_CrewDataIsKeptInTheSaveWithTypedItemsAndUnrequestedKeys()
+        public void CrewDataIsKeptInTheSaveWithTypedItemsAndUnrequestedKeys()
         {
             const string scenario = "SCENARIO {\nname = CrewDataScenarioModule\nscene = FLIGHT, SPACECENTER\nCrewInfo {\nCrewMemberData {\ncrewMemberName = Jeb\nOther.Item::Level = 7\n" +
                                     "LifeSupport.LifeSupportCrewInfo::Food = 12.5\n}\n}\n}";
@@ -272,7 +272,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void R5_GetModuleAddsTheScenarioWhenTheSaveHasNone()
+        public void GetModuleAddsTheScenarioWhenTheSaveHasNone()
         {
             Start(GameScenes.TRACKSTATION);
             Assert.NotNull(CrewDataScenarioModule.GetModule());
@@ -286,7 +286,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void R6_HelpersQueueProfileAndReadSettings()
+        public void HelpersQueueProfileAndReadSettings()
         {
             var seen = new List<int>();
             var queue = new ThreadedQueue<string>(x => { lock (seen) seen.Add(Thread.CurrentThread.ManagedThreadId); }, false, 2);
@@ -295,8 +295,8 @@ namespace LifeSupport.Tests
             Assert.Equal(50, seen.Count);
             Assert.DoesNotContain(Environment.CurrentManagedThreadId, seen);
 
-            using (new ProfilerHelper("R6 block")) { }
-            lock (UnityEngine.Debug.Lines) Assert.Contains(UnityEngine.Debug.Lines, x => x.Contains("[Profiler] R6 block: "));
+            using (new ProfilerHelper("profiled block")) { }
+            lock (UnityEngine.Debug.Lines) Assert.Contains(UnityEngine.Debug.Lines, x => x.Contains("[Profiler] profiled block: "));
 
             var node = ConfigNode.Parse("N {\nrate = 1.5\nempty =\ncount = 4\n}").GetNode("N");
             Assert.Equal(1.5, node.GetSetting("rate", 0.0));

@@ -35,7 +35,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L3_MapWindowShowsTheTargetAndStepsBetweenVessels()
+        public void MapWindowShowsTheTargetAndStepsBetweenVessels()
         {
             MapScene();
             Assert.Equal(3, MapView.MapCamera.targets.Count(t => t.type == MapObject.MapObjectType.VESSEL));
@@ -55,7 +55,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L4_SummaryListsVesselsByTimeLeftWithUncrewedLast()
+        public void SummaryListsVesselsByTimeLeftWithUncrewedLast()
         {
             MapScene();
             Click("ECLSS Status", "Summary");
@@ -69,7 +69,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L5_ResourcesListShowsAmountCapacityAndChange()
+        public void ResourcesListShowsAmountCapacityAndChange()
         {
             MapScene();
             Click("ECLSS Status", "Resources");
@@ -88,7 +88,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L6_TrackingStationShowsTheStatusWithoutNavigation()
+        public void TrackingStationShowsTheStatusWithoutNavigation()
         {
             Start(GameScenes.TRACKSTATION, Vessels);
             Assert.True(Host.Target("Station"));
@@ -109,7 +109,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L10_EditorHelperTotalsCrewAndKeepsItsState()
+        public void EditorHelperTotalsCrewAndKeepsItsState()
         {
             EditorScene("mk1pod", "ECLSSResourceTank");
             var window = Window("ECLSS Helper");
@@ -143,7 +143,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L10_CrewCountThatIsNoNumberGivesNoTime()
+        public void CrewCountThatIsNoNumberGivesNoTime()
         {
             EditorScene("mk1pod", "ECLSSResourceTank");
             Screen.Set("ECLSS Helper", 2, "three");
@@ -152,7 +152,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L11_DetailsTableShowsRatesStockAndTheShortestDuration()
+        public void DetailsTableShowsRatesStockAndTheShortestDuration()
         {
             EditorScene("mk1pod", "ECLSSResourceTank", "ECLSSRegenerator");
             Click("ECLSS Helper", "Resource details");
@@ -170,7 +170,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L12_ResourceTankGetsOxygenAndFoodWhenAttached()
+        public void ResourceTankGetsOxygenAndFoodWhenAttached()
         {
             EditorScene();
             var tank = Host.Attach("ECLSSResourceTank");
@@ -185,7 +185,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L14_SettingsWindowShowsLevelsAndSavesThem()
+        public void SettingsWindowShowsLevelsAndSavesThem()
         {
             Start(GameScenes.FLIGHT, Vessels[0]);
             var settings = new LifeSupportSettingsGUI("ECLSS Settings", new GUIFramework());
@@ -213,7 +213,7 @@ namespace LifeSupport.Tests
         }
 
         [Fact]
-        public void L15_IvaDigitsAndIndicatorsColourTheirRenderers()
+        public void IvaDigitsAndIndicatorsColourTheirRenderers()
         {
             Start(GameScenes.FLIGHT);
             var prop = new GameObject("prop").AddComponent<InternalProp>();
